@@ -403,7 +403,7 @@ namespace LaneClash.Match
             Inc(TurretsLost, owner);
             Inc(TurretsDestroyedBy, takers);
             CharacterMaster killer = MatchStats.PlayerOwner(report.attackerMaster);
-            LaneNet.Announce(AnnounceKind.TurretDown, takers, killer ? MatchStats.NameOf(killer) : "", "",
+            LaneNet.Announce(AnnounceKind.TurretDestroyed, takers, killer ? MatchStats.NameOf(killer) : "", "",
                 MatchStats.IdOf(killer));
 
             // Gold goes only to players on the team that destroyed the turret.
@@ -430,7 +430,7 @@ namespace LaneClash.Match
             Phase = MatchPhase.Final;
             CharacterBody boss = LaneClashBossSpawner.Spawn(losing, tier);
             CharacterMaster killer = MatchStats.PlayerOwner(report.attackerMaster);
-            LaneNet.Announce(AnnounceKind.FinalBoss, racer, killer ? MatchStats.NameOf(killer) : "",
+            LaneNet.Announce(AnnounceKind.NexusDestroyed, racer, killer ? MatchStats.NameOf(killer) : "",
                 boss ? boss.GetDisplayName() : "", MatchStats.IdOf(killer), 0, tier);
         }
 
@@ -442,7 +442,7 @@ namespace LaneClash.Match
             // through the BeginGameOver hook.
             Phase = MatchPhase.Ended;
             MatchStats.BroadcastScore();
-            LaneNet.Announce(AnnounceKind.BossDown, racer, killer ? MatchStats.NameOf(killer) : "", "",
+            LaneNet.Announce(AnnounceKind.BossSlain, racer, killer ? MatchStats.NameOf(killer) : "", "",
                 MatchStats.IdOf(killer));
             // Los jugadores vivos del equipo derrotado mueren a la vez.
             foreach (PlayerCharacterMasterController pc in PlayerCharacterMasterController.instances)

@@ -18,8 +18,10 @@ namespace LaneClash.Objectives
         private static readonly Color Red = new Color(1f, 0.28f, 0.26f);
         private static readonly Color Neutral = new Color(0.6f, 0.6f, 0.6f);
 
-        private readonly List<Entry> _parts = new();
-        private readonly List<Light> _lights = new();
+        // Serialized so that the structures instantiated from the prototype keep the parts it
+        // registered, pointed at their own copies.
+        [SerializeField] private List<Entry> _parts = new();
+        [SerializeField] private List<Light> _lights = new();
         private TeamComponent _team;
         /// <summary>
         /// The sentinel matches no real team, so the first Update always paints.
@@ -67,6 +69,7 @@ namespace LaneClash.Objectives
             foreach (Light l in _lights) if (l) l.color = color;
         }
 
+        [System.Serializable]
         private struct Entry { public Renderer Renderer; public Role Role; public float Shade; }
     }
 }
