@@ -197,6 +197,8 @@ namespace StandIn
         /// player. A screen without the shape the game normally has lacks its loadout header link.</summary>
         public static NetworkUser OpenLobby(string gameMode, string localPlayer, bool shapedScreen = true)
         {
+            // Back in the lobby, a run still going is over.
+            if (Run.instance) Object.DestroyImmediate(Run.instance.gameObject);
             Engine.LoadScene("lobby");
             var pgc = new GameObject("PreGameController").AddComponent<PreGameController>();
             pgc.gameModeIndex = GameModeCatalog.FindGameModeIndex(gameMode);
@@ -215,6 +217,8 @@ namespace StandIn
             Engine.Step();
             return user;
         }
+
+        public static void Leave(NetworkUser user) => Object.DestroyImmediate(user.gameObject);
 
         public static NetworkUser User(string userName) =>
             NetworkUser.readOnlyInstancesList.FirstOrDefault(u => string.Equals(u.userName, userName, StringComparison.OrdinalIgnoreCase));
@@ -244,6 +248,7 @@ namespace StandIn
             go.GetComponent<PlayerCharacterMasterController>().networkUser = user;
             user.master = go.GetComponent<CharacterMaster>();
             user.master.teamIndex = TeamIndex.Player;
+            Run.instance.playerMasters.Add(go);
         }
 
         /// <summary>A stage scene: 16 x 9 ground nodes 8 m apart with a rock in the middle, two spawn

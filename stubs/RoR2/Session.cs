@@ -217,6 +217,7 @@ namespace RoR2
         public bool userPickable = true;
         private float _stopwatch;
         private bool _gameOver;
+        internal readonly List<GameObject> playerMasters = new List<GameObject>();
 
         private void Awake() => instance = this;
         private void Start() => On.RoR2.Run.CallStart(this, StartImpl);
@@ -233,6 +234,7 @@ namespace RoR2
         private void FixedUpdate() { if (Stage.instance && !_gameOver) _stopwatch += Time.fixedDeltaTime; }
         private void OnDestroy()
         {
+            foreach (GameObject m in playerMasters) Destroy(m);
             onRunDestroyGlobal?.Invoke(this);
             if (instance == this) instance = null;
         }
