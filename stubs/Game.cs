@@ -124,7 +124,7 @@ namespace StandIn
             return go;
         });
 
-        internal static GameObject Interactable(string name, Type marker) => Prefab(name, go =>
+        public static GameObject Interactable(string name, Type marker) => Prefab(name, go =>
         {
             go.AddComponent<NetworkIdentity>();
             go.AddComponent(marker);
