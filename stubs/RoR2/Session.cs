@@ -87,7 +87,9 @@ namespace RoR2
             if (_commands != null && _scannedAssemblies == all.Length) return _commands;
             _scannedAssemblies = all.Length;
             _commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
-            foreach (Assembly a in all)
+            string game = typeof(ConCommandAttribute).Assembly.GetName().Name;
+            // Only the game and the assemblies built against it can hold its commands.
+            foreach (Assembly a in all.Where(x => x.GetName().Name == game || x.GetReferencedAssemblies().Any(r => r.Name == game)))
             {
                 Type[] types;
                 try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }

@@ -84,6 +84,7 @@ namespace LaneClash.Tests
         public void PassiveGoldEveryTenSecondsGrowsWithDifficulty()
         {
             NetworkUser local = Host.Run();
+            Host.Set(LaneClashConfig.MaxMinionsPerTeam, 0);
             Host.Wait(10.1f);
             Assert.Equal(10u, local.master.money);
             Host.Wait(600f);
