@@ -368,7 +368,8 @@ namespace LaneClash.Match
             if (!victim) return;
 
             // Minion deaths return early so they never count as player deaths or structure kills.
-            if (victim.master && victim.master.GetComponent<LaneMinion>())
+            // Bots march with the same LaneMinion but are champions, so their deaths go on.
+            if (victim.master && victim.master.GetComponent<LaneMinion>() && !LaneBots.IsBot(victim.master))
             {
                 string atk = report.attackerBody ? report.attackerBody.name : "nadie (caida o entorno)";
                 LaneClashPlugin.Log.LogInfo($"[minion muerto] {victim.name} equipo={victim.teamComponent.teamIndex} pos={victim.transform.position} " +

@@ -68,6 +68,18 @@ namespace LaneClash.Tests
         }
 
         [Fact]
+        public void KillingABotIsAChampionKill()
+        {
+            NetworkUser local = Host.Run(bots: true);
+            CharacterMaster bot = LaneBots.Bots.First(b => LaneBots.TeamOf(b) == LaneTeam.Red);
+            Host.Kill(bot.GetBody(), Host.Body(local));
+            Assert.Equal(1, Stats(local).Kills);
+            Assert.Equal(0, Stats(local).Minions);
+            Assert.Equal(1, MatchStats.Get(bot).Deaths);
+            Assert.Contains($"Jugador ha matado a {bot.GetComponent<LaneBot>().DisplayName}", Host.Screen());
+        }
+
+        [Fact]
         public void DeathWithoutAnEnemyChampionIsAnExecutionAndAWipedTeamAnAce()
         {
             NetworkUser[] p = SixPlayers();
