@@ -105,8 +105,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
     }
 }
 
@@ -140,7 +138,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin _owner;
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
-        public string ConfigFilePath => _path;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {

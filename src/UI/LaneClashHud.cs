@@ -246,10 +246,7 @@ namespace LaneClash.UI
         internal static Image MakePanel(Transform parent, string name, Vector2 anchorMin, Vector2 anchorMax,
             Vector2 position, Vector2 size, Color color, bool blocksClicks)
         {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            Place((RectTransform)go.transform, anchorMin, anchorMax, position, size);
-            var img = go.AddComponent<Image>();
+            var img = Placed(parent, name, anchorMin, anchorMax, position, size).AddComponent<Image>();
             img.color = color;
             img.raycastTarget = blocksClicks;
             return img;
@@ -259,10 +256,7 @@ namespace LaneClash.UI
         internal static TextMeshProUGUI MakeText(Transform parent, string name, Vector2 anchorMin, Vector2 anchorMax,
             Vector2 position, Vector2 size, float fontSize, TextAlignmentOptions alignment)
         {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            Place((RectTransform)go.transform, anchorMin, anchorMax, position, size);
-            var t = go.AddComponent<TextMeshProUGUI>();
+            var t = Placed(parent, name, anchorMin, anchorMax, position, size).AddComponent<TextMeshProUGUI>();
             if (_font) t.font = _font;
             t.fontSize = fontSize;
             t.alignment = alignment;
@@ -272,13 +266,17 @@ namespace LaneClash.UI
             return t;
         }
 
-        static void Place(RectTransform r, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Vector2 size)
+        static GameObject Placed(Transform parent, string name, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Vector2 size)
         {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            var r = (RectTransform)go.transform;
             r.anchorMin = anchorMin;
             r.anchorMax = anchorMax;
             r.pivot = anchorMin;
             r.anchoredPosition = position;
             r.sizeDelta = size;
+            return go;
         }
     }
 }

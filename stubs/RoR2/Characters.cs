@@ -80,7 +80,7 @@ namespace RoR2
 
     public class CharacterBody : NetworkBehaviour
     {
-        [Flags] public enum BodyFlags { None = 0, IgnoreFallDamage = 1, Mechanical = 2, ImmuneToExecutes = 4 }
+        [Flags] public enum BodyFlags { None = 0, Mechanical = 2, ImmuneToExecutes = 4 }
 
         /// <summary>How far a held skill reaches (the stand-in's one weapon).</summary>
         private const float SkillReach = 30f;
@@ -425,7 +425,6 @@ namespace RoR2
     public static class ItemCatalog
     {
         private static readonly List<ItemDef> Defs = new List<ItemDef>();
-        public static int itemCount => Defs.Count;
 
         internal static void SetItemDefs(IEnumerable<ItemDef> defs)
         {
@@ -466,7 +465,6 @@ namespace RoR2
     {
         private static readonly List<GameObject> Prefabs = new List<GameObject>();
         internal static void Add(GameObject prefab) { if (!Prefabs.Contains(prefab)) Prefabs.Add(prefab); }
-        public static GameObject FindBodyPrefab(string name) => Prefabs.FirstOrDefault(p => p.name == name);
     }
 
     public static class TeleportHelper

@@ -53,7 +53,7 @@ namespace RoR2
         }
     }
 
-    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1, Cheat = 2, Archive = 4 }
+    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ConCommandAttribute : Attribute
@@ -163,7 +163,6 @@ namespace RoR2
     {
         public static event Action<List<GameObject>> getAdditionalEntries;
         private static GameObject[] _prefabs = new GameObject[0];
-        public static int gameModeCount => _prefabs.Length;
 
         internal static void SetGameModes(IEnumerable<GameObject> vanilla)
         {

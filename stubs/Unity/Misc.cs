@@ -39,10 +39,9 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Backspace, Tab, Return, Escape, Space,
+        None, Escape, B,
         Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow, DownArrow, RightArrow, LeftArrow
+        RightArrow, LeftArrow
     }
 
     /// <summary>Keys the host presses; each counts as "down" for one frame.</summary>
@@ -59,11 +58,11 @@ namespace UnityEngine
         public static float shadowDistance { get; set; } = 150f;
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube }
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum TextureFormat { RGB24 = 3, ARGB32 = 5, RGBA32 = 4 }
+    public enum TextureFormat { RGB24 = 3 }
     public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Mesh : Object
@@ -99,7 +98,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => _props.ContainsKey(name);
         public void SetColor(string name, Color value) => _props[name] = value;
         public void SetFloat(string name, float value) => _props[name] = value;
-        public Color GetColor(string name) => _props.TryGetValue(name, out object c) && c is Color col ? col : Color.black;
     }
 
     public class Sprite : Object { }

@@ -180,7 +180,6 @@ namespace UnityEngine
         internal bool awoken;
         public GameObject gameObject => go;
         public Transform transform => go.transform;
-        public string tag => go.tag;
         public override string name { get => go.name; set => go.name = value; }
         internal override bool IsGone => destroyed || go is null || go.destroyed;
 
@@ -195,7 +194,6 @@ namespace UnityEngine
     {
         [SerializeField] private bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isActiveAndEnabled => m_Enabled && go.activeInHierarchy;
     }
 
     /// <summary>Unity messages (Awake, Start, Update, FixedUpdate, OnDestroy) are found by name and
