@@ -50,9 +50,7 @@ namespace UnityEngine
         }
 
         public static void Destroy(Object o) => Engine.DestroyLater(o);
-        public static void Destroy(Object o, float t) => Engine.DestroyLater(o);
         public static void DestroyImmediate(Object o) => Engine.DestroyNow(o);
-        public static void DestroyImmediate(Object o, bool allowDestroyingAssets) => Engine.DestroyNow(o);
 
         public static void DontDestroyOnLoad(Object o)
         {
@@ -82,7 +80,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)))
         {
@@ -184,7 +181,6 @@ namespace UnityEngine
         internal override bool IsGone => destroyed || go is null || go.destroyed;
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type t) => go.GetComponent(t);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
@@ -232,7 +228,6 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 localPosition { get => lp; set => lp = value; }
-        public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
         public Vector3 localEulerAngles { set => lr = Quaternion.Euler(value); }
         public Vector3 position
@@ -247,8 +242,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentT is null ? ls : Vector3.Scale(parentT.lossyScale, ls);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Matrix4x4 localToWorldMatrix
         {
             get
