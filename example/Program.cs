@@ -12,9 +12,10 @@ using StandIn;
 using UnityEngine;
 
 Output.Printed += Console.WriteLine;
-string plugin = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "LaneClash.dll");
+// --sin-pestana: a character select screen without the shape the lobby tab needs.
+string plugin = args.FirstOrDefault(a => !a.StartsWith("--")) ?? Path.Combine(AppContext.BaseDirectory, "LaneClash.dll");
 Game.Boot(Directory.GetCurrentDirectory(), plugin);
-NetworkUser local = Game.OpenLobby("LaneClashRun", "Jugador");
+NetworkUser local = Game.OpenLobby("LaneClashRun", "Jugador", !args.Contains("--sin-pestana"));
 
 string line;
 while ((line = Console.ReadLine()) != null)
