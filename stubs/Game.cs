@@ -282,9 +282,9 @@ namespace StandIn
             Place("Chest1", typeof(PurchaseInteraction), new Vector3(30, 0, -24));
             Place("Chest1", typeof(PurchaseInteraction), new Vector3(80, 0, -24));
             Place("Barrel1", typeof(BarrelInteraction), new Vector3(40, 0, 24));
-            GameObject monster = Object.Instantiate(Content.Master("LemurianMaster"));
-            monster.GetComponent<CharacterMaster>().teamIndex = TeamIndex.Monster;
-            monster.GetComponent<CharacterMaster>().SpawnBody(new Vector3(60, 0, -28), Quaternion.identity);
+            CharacterMaster monster = Object.Instantiate(Content.Master("LemurianMaster")).GetComponent<CharacterMaster>();
+            monster.teamIndex = TeamIndex.Monster;
+            monster.SpawnBody(new Vector3(60, 0, -28), Quaternion.identity);
             GameObject hud = Canvas("HUDSimple", 0);
             Text(Child(hud, "AllyCards", typeof(AllyCardManager)), "Aliados: cartas de vida");
             new GameObject("Stage").AddComponent<Stage>();
@@ -333,13 +333,13 @@ namespace StandIn
                 ("Loadout", "TITLE_LOADOUT", "Habilidades y aspecto")
             })
             {
-                GameObject button = Child(bar, header + "Header", typeof(MPButton), typeof(LayoutElement));
-                TextMeshProUGUI label = Text(button, "", token);
+                MPButton button = Child(bar, header + "Header", typeof(MPButton), typeof(LayoutElement)).GetComponent<MPButton>();
+                TextMeshProUGUI label = Text(button.gameObject, "", token);
                 GameObject root = Child(screen, header + "Root");
                 Text(root, page);
                 root.SetActive(header == "Overview");
-                button.GetComponent<MPButton>().onClick.AddListener(() => nav.ChooseHeader(header));
-                headers.Add(new HGHeaderNavigationController.Header { headerButton = button.GetComponent<MPButton>(), headerName = header, tmpHeaderText = label, headerRoot = root });
+                button.onClick.AddListener(() => nav.ChooseHeader(header));
+                headers.Add(new HGHeaderNavigationController.Header { headerButton = button, headerName = header, tmpHeaderText = label, headerRoot = root });
             }
             nav.headers = headers.ToArray();
             if (shaped) csc.loadoutHeaderButton = headers[1].headerButton.gameObject;

@@ -122,17 +122,6 @@ namespace StandIn
             EndOfFrame();
             ActiveScene = name;
         }
-
-        /// <summary>Drops everything and starts the clock again (a new process, for tests).</summary>
-        internal static void Clear()
-        {
-            foreach (GameObject go in AllObjects.ToList()) if (go.transform.parent is null) DestroyNow(go);
-            EndOfFrame();
-            AllObjects.Clear();
-            Behaviours.Clear();
-            ActiveScene = "title";
-            Time.Reset();
-        }
     }
 
     /// <summary>Where the stand-in prints: log lines, chat, sounds and the game over, as they happen.</summary>

@@ -21,7 +21,6 @@ namespace UnityEngine
         public static float fixedDeltaTime => 0.02f;
         public static int frameCount { get; private set; }
         internal static void Advance() { frameCount++; time = frameCount * fixedDeltaTime; }
-        internal static void Reset() { frameCount = 0; time = 0f; }
     }
 
     public static class Application
