@@ -34,6 +34,16 @@ while ((line = Console.ReadLine()) != null)
             case "goto":
                 if (!Game.Goto(local, new Vector3(F(1), F(2), F(3)))) Console.WriteLine("(no tienes cuerpo ahora mismo)");
                 break;
+            case "fire":
+                // Holding the primary skill, aimed where the body faces, as holding the mouse button does.
+                float seconds = F(1);
+                CharacterBody body = local.master ? local.master.GetBody() : null;
+                if (!body) { Console.WriteLine("(no tienes cuerpo ahora mismo)"); break; }
+                body.inputBank.aimDirection = body.transform.forward;
+                body.inputBank.skill1.PushState(true);
+                Engine.Wait(seconds);
+                if (body) body.inputBank.skill1.PushState(false);
+                break;
             case "join": Game.Join(w[1]); break;
             case "as":
                 NetworkUser user = Game.User(w[1]);
