@@ -52,8 +52,9 @@ namespace LaneClash.Objectives
         internal static int TurretsTotal(LaneTeam t)
         {
             int n = 0;
+            // A turret whose object is already removed still counts toward the total.
             foreach (var s in All)
-                if (s && s.Kind == StructureKind.Turret && s.Team == t) ++n;
+                if ((object)s != null && s.Kind == StructureKind.Turret && s.Team == t) ++n;
             return n;
         }
 
@@ -85,11 +86,12 @@ namespace LaneClash.Objectives
             bool laneAny = false, laneDead = false, baseAny = false, baseAlive = false;
             foreach (var x in All)
             {
-                if (!x || x.Kind != StructureKind.Turret || x.Team != s.Team) continue;
+                // A dead turret whose object is already removed still counts, as fallen.
+                if ((object)x == null || x.Kind != StructureKind.Turret || x.Team != s.Team) continue;
                 // Base turrets don't count toward the lane check.
-                if (IsBaseTurret(x)) { baseAny = true; baseAlive |= x.Alive; continue; }
+                if (IsBaseTurret(x)) { baseAny = true; baseAlive |= x && x.Alive; continue; }
                 laneAny = true;
-                laneDead |= !x.Alive;
+                laneDead |= !x || !x.Alive;
             }
             // One dead lane turret opens the base, even with other lanes still standing.
             bool headOpen = !laneAny || laneDead;

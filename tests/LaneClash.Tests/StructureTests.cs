@@ -134,8 +134,14 @@ namespace LaneClash.Tests
             Host.Set(LaneClashConfig.BaseTurretRadius, 1f);
             nexus = Host.Structures(LaneTeam.Red, StructureKind.Nexus).Single();
             Assert.False(StructureRegistry.IsVulnerable(nexus));
-            Host.Kill(Host.Structures(LaneTeam.Red, StructureKind.Turret).First().GetComponent<CharacterBody>(), Host.Body(Host.Local));
+            LaneClashStructure fallen = Host.Structures(LaneTeam.Red, StructureKind.Turret).First();
+            Host.Kill(fallen.GetComponent<CharacterBody>(), Host.Body(Host.Local));
             Assert.True(StructureRegistry.IsVulnerable(nexus));
+            // The game removes a dead body's object a while later: the turret still counts as fallen.
+            UnityEngine.Object.Destroy(fallen.gameObject);
+            Host.Wait(0.1f);
+            Assert.True(StructureRegistry.IsVulnerable(nexus));
+            Assert.Equal(2, StructureRegistry.TurretsTotal(LaneTeam.Red));
         }
     }
 }
