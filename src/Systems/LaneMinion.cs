@@ -108,7 +108,7 @@ namespace LaneClash.Systems
             float dt = Time.fixedDeltaTime;
             Vector3 pos = body.footPosition;
             // A new body, for example after a bot respawns, restarts the path and all timers.
-            if (body != _lastBody) { _lastBody = body; _index = 1; _life = 0f; _stuck = 0f; _progressTimer = 0f; _progressPos = pos; _target = null; }
+            if (body != _lastBody) { _lastBody = body; _index = 1; _life = 0f; _stuck = 0f; _progressTimer = 0f; _progressPos = pos; _target = null; _ignoreTargetsUntil = 0f; }
             _life += dt;
             if (pos.y < MapAnchors.KillY)
             {

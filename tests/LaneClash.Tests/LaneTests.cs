@@ -124,5 +124,29 @@ namespace LaneClash.Tests
             foreach (CharacterMaster bot in LaneBots.Bots)
                 Assert.Equal(1, Shop.Page(0).Sum(e => bot.inventory.GetItemCountPermanent(e.Def)));
         }
+
+        [Fact]
+        public void BotThatGaveUpAChaseTakesTargetsAgainAfterItsRespawn()
+        {
+            Host.Lobby();
+            Host.Set(LaneClashConfig.BotTeamSize, 1);
+            Host.Set(LaneClashConfig.FirstWaveDelay, 999f);
+            Game.StartRun();
+            CharacterMaster bot = LaneBots.Bots.Single();
+            bot.GetComponent<LaneMinion>().SetChampionRange(4f);
+            CharacterBody body = bot.GetBody(), player = Host.Body(Host.Local);
+            // Out of the turrets' reach, a bot that cannot move chases the player in vain and gives up.
+            body.baseMoveSpeed = 0f;
+            body.RecalculateStats();
+            TeleportUtil.Body(body, new Vector3(56, 0, 32));
+            TeleportUtil.Body(player, new Vector3(56, 0, 42));
+            Host.Wait(11.5f);
+            Host.Kill(body, player);
+            Host.Wait(RespawnSystem.RemainingFor(bot) + 0.2f);
+            TeleportUtil.Body(bot.GetBody(), new Vector3(56, 0, 32));
+            TeleportUtil.Body(player, new Vector3(56, 0, 35));
+            Host.Wait(1.5f);
+            Assert.True(player.healthComponent.health < player.maxHealth);
+        }
     }
 }
