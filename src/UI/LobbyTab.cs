@@ -28,6 +28,8 @@ namespace LaneClash.UI
         /// </summary>
         private const string HeaderName = "LaneClashTeam";
         private static GameObject _root;
+        /// <summary>The header button cloned by the last try, taken down with a tab that broke halfway.</summary>
+        private static GameObject _button;
         private static float _nextTry;
         private static bool _loggedFail;
 
@@ -85,6 +87,11 @@ namespace LaneClash.UI
 
                 // Que el respaldo de abajo no lo tape: ya no va a haber despues "aparicion tardia".
                 _searchingSince = 1f;
+                // A tab left half built is taken down, so it reads as not integrated and the next
+                // try does not add a second button.
+                if (_button) UnityEngine.Object.Destroy(_button);
+                if (_root) UnityEngine.Object.Destroy(_root);
+                _root = null;
             }
         }
 
@@ -139,7 +146,7 @@ namespace LaneClash.UI
                 if (!sourceButton || !sourceRoot) continue;
 
                 // Cloned under the same parent so it inherits the header bar's layout and styling.
-                GameObject buttonGo = UnityEngine.Object.Instantiate(sourceButton.gameObject, sourceButton.transform.parent);
+                GameObject buttonGo = _button = UnityEngine.Object.Instantiate(sourceButton.gameObject, sourceButton.transform.parent);
                 buttonGo.name = "LC_TeamHeaderButton";
                 // Placing it at index + 1 puts the new tab right after the loadout tab in the bar.
                 buttonGo.transform.SetSiblingIndex(sourceButton.transform.GetSiblingIndex() + 1);

@@ -169,6 +169,14 @@ namespace LaneClash.Tests
             Host.Wait(0.6f);
             Assert.NotNull(GameObject.Find("LC_TeamHeaderButton"));
             Assert.Null(GameObject.Find("LaneClashLobby"));
+
+            // A loadout page that is no UI rect breaks the tab halfway: it is taken down and the panel shows.
+            Host.Lobby();
+            Object.FindObjectOfType<HGHeaderNavigationController>().headers[1].headerRoot = new GameObject("LoadoutRoot");
+            Host.Wait(5f);
+            Assert.Null(GameObject.Find("LC_TeamHeaderButton"));
+            Assert.Null(GameObject.Find("LC_TeamRoot"));
+            Assert.NotNull(GameObject.Find("LaneClashLobby"));
         }
 
         [Fact]
