@@ -262,8 +262,8 @@ namespace LaneClash.Match
                 {
                     continue;
                 }
-                TeleportUtil.Body(body, MapAnchors.SpawnPos(t));
                 LaneClashPlugin.Log.LogInfo($"[mapa] {MatchStats.NameOf(pc.master)} cayo al vacio en {body.footPosition}; vuelve a su base.");
+                TeleportUtil.Body(body, MapAnchors.SpawnPos(t));
             }
         }
 

@@ -179,6 +179,10 @@ namespace LaneClash.Match
 
             GameObject go = null;
             RenderTexture rt = null;
+            Texture2D tex = null;
+            // ReadPixels reads from the active render texture, so rt is set active for each read
+            // and the previous target is put back in finally.
+            RenderTexture prev = RenderTexture.active;
             // Shadow distance is a global quality setting; it is raised for the shots and restored
             // in finally.
             float oldShadowDist = QualitySettings.shadowDistance;
@@ -237,11 +241,8 @@ namespace LaneClash.Match
                     cam.transform.position = center + rot * (shift + new Vector3(0f, 0f, -3000f));
 
                     cam.Render();
-                    // ReadPixels reads from the active render texture, so rt is set active for the
-                    // read and the previous target is put back afterwards.
-                    RenderTexture prev = RenderTexture.active;
                     RenderTexture.active = rt;
-                    var tex = new Texture2D(Width, Height, TextureFormat.RGB24, false);
+                    tex = new Texture2D(Width, Height, TextureFormat.RGB24, false);
                     tex.ReadPixels(new Rect(0, 0, Width, Height), 0, 0);
                     tex.Apply();
                     RenderTexture.active = prev;
@@ -280,8 +281,10 @@ namespace LaneClash.Match
             finally
             {
                 QualitySettings.shadowDistance = oldShadowDist;
-                // The render texture and camera object are freed even when a shot throws, so
-                // failed captures leave nothing behind.
+                // The render target is put back and the texture, render texture and camera object
+                // are freed even when a shot throws, so failed captures leave nothing behind.
+                RenderTexture.active = prev;
+                if (tex) UnityEngine.Object.Destroy(tex);
                 if (rt) { rt.Release(); UnityEngine.Object.Destroy(rt); }
                 if (go) UnityEngine.Object.Destroy(go);
             }

@@ -35,6 +35,8 @@ namespace LaneClash.Objectives
         /// </summary>
         private const float RampPerShot = 0.25f;
         private const float RampMax = 2f;
+        /// <summary>Minions take this many times a hero's damage.</summary>
+        private const float MinionDamageMultiplier = 2.5f;
 
         /// <summary>
         /// Shared by every turret and loaded once by LoadEffects. Either may stay null, and
@@ -115,7 +117,7 @@ namespace LaneClash.Objectives
             // Example: base 100, 0.1 per minute, 10 minutes, ramp 1.5 gives 100 × 2 × 1.5 = 300.
             float damage = LaneClashConfig.TurretDamage.Value * (1f + LaneClashConfig.TurretDamagePerMinute.Value * minutes) * _ramp;
             // Minions take heavier hits than heroes.
-            if (!IsChampion(target.healthComponent.body)) damage *= AggroMemory;
+            if (!IsChampion(target.healthComponent.body)) damage *= MinionDamageMultiplier;
 
             // The tracer starts above the turret's base at MuzzleHeight. Damage itself needs no
             // line of sight.
