@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using LaneClash.Teams;
-using R2NavigationNodeGraph = RoR2.Navigation.NodeGraph;
-using R2NodeGraphLinkIndex = RoR2.Navigation.NodeGraph.LinkIndex;
-using R2NodeGraphNodeIndex = RoR2.Navigation.NodeGraph.NodeIndex;
 using RoR2;
+using RoR2.Navigation;
 using UnityEngine;
 
 namespace LaneClash.Match
@@ -238,7 +236,7 @@ namespace LaneClash.Match
             var nodePos = new Vector3[count];
             var usable = new bool[count];
             for (int i = 0; i < count; i++)
-                usable[i] = graph.GetNodePosition(new R2NavigationNodeGraph.NodeIndex(i), out nodePos[i]);
+                usable[i] = graph.GetNodePosition(new NodeGraph.NodeIndex(i), out nodePos[i]);
 
             var path = new List<Vector3> { raw[0] };
             jumps.Add(false);
@@ -262,13 +260,13 @@ namespace LaneClash.Match
         /// salto". Es a ese enlace al que miran los minions: si no lo lleva, no saltan
         /// aunque estén marcados como tramo de salto.
         ///    El método es interno de NodeGraph; se busca una sola vez y se reutiliza.</summary>
-        private static bool NeedsJump(R2NavigationNodeGraph graph, R2NodeGraphLinkIndex link)
+        private static bool NeedsJump(NodeGraph graph, NodeGraph.LinkIndex link)
         {
             if (!_needsJumpLooked)
             {
                 _needsJumpLooked = true;
-                _needsJump = typeof(R2NavigationNodeGraph).GetMethod("GetLinkNeedsJump",
-                    new System.Type[] { typeof(R2NodeGraphLinkIndex), typeof(HullMask) });
+                _needsJump = typeof(NodeGraph).GetMethod("GetLinkNeedsJump",
+                    new System.Type[] { typeof(NodeGraph.LinkIndex), typeof(HullMask) });
                 if (_needsJump == null)
                     LaneClashPlugin.Log.LogWarning("[mapa] el juego no informa de enlaces de salto; los minions saltan solo por altura.");
             }
@@ -281,26 +279,26 @@ namespace LaneClash.Match
         /// <summary>Camino más corto por el grafo de suelo entre dos posiciones,
         /// sin los dos puntos extremos (ya están en la ruta). Lista vacía si ya
         /// están junto al mismo nodo, y null si no hay camino.</summary>
-        private static List<Vector3> GraphPath(R2NavigationNodeGraph graph, Vector3[] pos, bool[] ok,
+        private static List<Vector3> GraphPath(NodeGraph graph, Vector3[] pos, bool[] ok,
             Vector3 a, Vector3 b, List<bool> jumps)
         {
             var na = graph.FindClosestNode(a, HullClassification.Human, float.PositiveInfinity);
             var nb = graph.FindClosestNode(b, HullClassification.Human, float.PositiveInfinity);
-            if (na == R2NodeGraphNodeIndex.invalid || nb == R2NodeGraphNodeIndex.invalid) return null;
+            if (na == NodeGraph.NodeIndex.invalid || nb == NodeGraph.NodeIndex.invalid) return null;
 
             int start = na.nodeIndex, goal = nb.nodeIndex, n = pos.Length;
             if (start == goal) return new List<Vector3>();
 
             var dist = new float[n];
             var prev = new int[n];
-            var via = new R2NodeGraphLinkIndex[n];
+            var via = new NodeGraph.LinkIndex[n];
             var done = new bool[n];
             for (int i = 0; i < n; i++) { dist[i] = float.PositiveInfinity; prev[i] = -1; }
             dist[start] = 0f;
 
             var open = new SortedSet<(float d, int node)>
                 { (Vector3.Distance(pos[start], pos[goal]), start) };
-            var links = new List<R2NodeGraphLinkIndex>();
+            var links = new List<NodeGraph.LinkIndex>();
             int guard = 0;
 
             while (open.Count > 0 && guard++ < 200000)
@@ -311,7 +309,7 @@ namespace LaneClash.Match
                 if (node == goal) break;
 
                 links.Clear();
-                graph.GetActiveNodeLinks(new R2NavigationNodeGraph.NodeIndex(node), links);
+                graph.GetActiveNodeLinks(new NodeGraph.NodeIndex(node), links);
                 foreach (var link in links)
                 {
                     if (!graph.IsLinkSuitableForHull(link, HullClassification.Human)) continue;
@@ -409,7 +407,7 @@ namespace LaneClash.Match
             var graph = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
             if (!graph) return p;
             var node = graph.FindClosestNode(p, HullClassification.Human, float.PositiveInfinity);
-            if (node == R2NodeGraphNodeIndex.invalid) return p;
+            if (node == NodeGraph.NodeIndex.invalid) return p;
             return graph.GetNodePosition(node, out var nodePos) ? nodePos : p;
         }
 
@@ -418,7 +416,7 @@ namespace LaneClash.Match
             var graph = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
             if (!graph) return origin + Vector3.right * meters;
 
-            var list = new List<R2NavigationNodeGraph.NodeIndex>();
+            var list = new List<NodeGraph.NodeIndex>();
             graph.GetActiveNodesForHullMask(HullMask.Human, list);
 
             Vector3 best = origin + Vector3.right * meters;

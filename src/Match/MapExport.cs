@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using R2NavigationNodeGraph = RoR2.Navigation.NodeGraph;
-using R2NodeGraphNodeIndex = RoR2.Navigation.NodeGraph.NodeIndex;
 using RoR2;
+using RoR2.Navigation;
 using UnityEngine;
 
 namespace LaneClash.Match
@@ -41,7 +40,7 @@ namespace LaneClash.Match
                     return false;
                 }
 
-                var nodes = new List<R2NodeGraphNodeIndex>();
+                var nodes = new List<NodeGraph.NodeIndex>();
                 graph.GetActiveNodesForHullMask(HullMask.Human, nodes);
 
                 var inv = CultureInfo.InvariantCulture;

@@ -1,5 +1,4 @@
 using System;
-using R2NavigationNodeGraph = RoR2.Navigation.NodeGraph;
 using RoR2;
 using UnityEngine;
 
