@@ -104,7 +104,7 @@ namespace LaneClash.Match
 
         private sealed class StringConVarLike
         {
-            private readonly object _cv;
+            private readonly StringConVar _cv;
             private readonly string _previous;
             /// <summary>
             /// Holds the convar and its prior value so it can be put back after the run starts.
@@ -112,9 +112,8 @@ namespace LaneClash.Match
             internal StringConVarLike(StringConVar cv, string previous) { _cv = cv; _previous = previous; }
             internal void Restore()
             {
-                var cv = (StringConVar)_cv;
                 // A null prior value is written back as an empty string.
-                cv.SetString(_previous ?? "");
+                _cv.SetString(_previous ?? "");
             }
         }
 

@@ -394,7 +394,7 @@ namespace LaneClash.Match
             }
 
             // Only champions are counted as player deaths; other victims are ignored.
-            if (MatchStats.IsChampion((report.victimMaster))) MatchStats.OnPlayerDeath(report);
+            if (MatchStats.IsChampion(report.victimMaster)) MatchStats.OnPlayerDeath(report);
         }
 
         // Torre propia → +oro al oponente; torre enemiga → +oro a los propios.

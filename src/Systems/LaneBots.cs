@@ -40,24 +40,24 @@ namespace LaneClash.Systems
             {
                 // WaitForCompletion blocks the main thread. A key that fails to load is logged and
                 // skipped, so Prefabs can hold fewer entries than Defs.
-                try { GameObject p = Addressables.LoadAssetAsync<GameObject>(def.Key).WaitForCompletion(); if ((bool)p) Prefabs.Add(new KeyValuePair<GameObject, float>(p, def.Range)); }
+                try { GameObject p = Addressables.LoadAssetAsync<GameObject>(def.Key).WaitForCompletion(); if (p) Prefabs.Add(new KeyValuePair<GameObject, float>(p, def.Range)); }
                 catch (Exception ex) { LaneClashPlugin.Log.LogWarning("[bots] no se pudo cargar " + def.Key + ": " + ex.Message); }
             }
             LaneClashPlugin.Log.LogInfo($"[bots] {Prefabs.Count} tipos de bot disponibles.");
         }
     
-        internal static bool IsBot(CharacterMaster m) => (bool)m && (bool)m.GetComponent<LaneBot>();
+        internal static bool IsBot(CharacterMaster m) => m && m.GetComponent<LaneBot>();
         /// <summary>
         /// A bot's team comes from its LaneBot component; anything else falls back to
         /// TeamAssignment.
         /// </summary>
-        internal static LaneTeam TeamOf(CharacterMaster m) { LaneBot b = m ? m.GetComponent<LaneBot>() : null; return (bool)b ? b.Team : TeamAssignment.GetTeam(m); }
+        internal static LaneTeam TeamOf(CharacterMaster m) { LaneBot b = m ? m.GetComponent<LaneBot>() : null; return b ? b.Team : TeamAssignment.GetTeam(m); }
     
         internal static void Reset()
         {
             // Destroys bot masters over the network before clearing the lists; entries already
             // destroyed are skipped.
-            foreach (CharacterMaster m in Bots) if ((bool)m) NetworkServer.Destroy(m.gameObject);
+            foreach (CharacterMaster m in Bots) if (m) NetworkServer.Destroy(m.gameObject);
             Bots.Clear(); UsedNames.Clear();
         }
     

@@ -88,7 +88,7 @@ namespace LaneClash.Systems
             if (!NetworkServer.active || _path == null || _path.Count < 2) { enabled = false; return; }
             _master = GetComponent<CharacterMaster>();
             BaseAI ai = GetComponent<BaseAI>();
-            if ((bool)ai) { ai.SetBaseAIEnabled(false); ai.enabled = false; }
+            if (ai) { ai.SetBaseAIEnabled(false); ai.enabled = false; }
             // Index 0 is the spawn point, so marching starts toward waypoint 1.
             _index = 1;
             Alive.Add(this);
@@ -123,13 +123,13 @@ namespace LaneClash.Systems
             // Targets are rescanned every 0.3 s, or cleared while a give-up window from a stuck
             // chase is still active.
             if (_scan <= 0f) { _scan = ScanInterval; _target = _life < _ignoreTargetsUntil ? null : FindTarget(body); }
-            if ((bool)_target && (!(bool)_target.healthComponent || !_target.healthComponent.alive)) _target = null;
+            if (_target && (!_target.healthComponent || !_target.healthComponent.alive)) _target = null;
     
             Vector3 destination = body.footPosition;
             bool attacking = false;
             Vector3 aimPoint;
             float distToTarget = 0f;
-            if ((bool)_target)
+            if (_target)
             {
                 aimPoint = _target.transform.position;
                 // Reach adds both body radii, so large targets can be hit from their edge.
@@ -188,10 +188,10 @@ namespace LaneClash.Systems
                 // For the first 6 s after spawning, a minion is never treated as stuck.
                 bool spawnGrace = _life < 6f;
                 if (spawnGrace) _stuck = 0f;
-                if (!(bool)_target && _jumps != null && _index < _jumps.Count && _jumps[_index] && toGo.magnitude < 5f) wantJump = true;
-                if (!(bool)_target && destination.y - pos.y > 1.2f && toGo.magnitude < 5f) wantJump = true;
+                if (!_target && _jumps != null && _index < _jumps.Count && _jumps[_index] && toGo.magnitude < 5f) wantJump = true;
+                if (!_target && destination.y - pos.y > 1.2f && toGo.magnitude < 5f) wantJump = true;
                 if (_stuck >= 1f) wantJump = true;
-                if ((bool)_target)
+                if (_target)
                 {
                     // A chase blocked for 4 s drops the target and ignores targets for 5 s, so the
                     // minion goes back to its lane.
@@ -205,7 +205,7 @@ namespace LaneClash.Systems
                 }
                 // Once stuck for 3.5 s, the minion is teleported onto its current waypoint and
                 // moves on to the next.
-                if (_stuck >= 3.5f && !(bool)_target)
+                if (_stuck >= 3.5f && !_target)
                 {
                     if (!_loggedStuck)
                     {
@@ -254,8 +254,8 @@ namespace LaneClash.Systems
                 LaneClashStructure structure = cb.GetComponent<LaneClashStructure>();
                 // Structures that are not yet vulnerable are skipped entirely rather than just
                 // given low priority.
-                if ((bool)structure) { if (!StructureRegistry.IsVulnerable(structure)) continue; if (d < enemySqr) { enemySqr = d; bestEnemy = hb; } continue; }
-                if (cb.isPlayerControlled || (bool)cb.master && (bool)cb.master.GetComponent<LaneBot>())
+                if (structure) { if (!StructureRegistry.IsVulnerable(structure)) continue; if (d < enemySqr) { enemySqr = d; bestEnemy = hb; } continue; }
+                if (cb.isPlayerControlled || cb.master && cb.master.GetComponent<LaneBot>())
                 {
                     if (d < playerSqr) { playerSqr = d; bestPlayer = hb; }
                     continue;

@@ -134,7 +134,7 @@ namespace LaneClash.Systems
             // gets 5 BoostHp.
             int hp = Mathf.RoundToInt(minutes * LaneClashConfig.MinionHpStacksPerMinute.Value);
             int dmg = Mathf.RoundToInt(minutes * LaneClashConfig.MinionDamageStacksPerMinute.Value);
-            if ((bool)master.inventory)
+            if (master.inventory)
             {
                 // Items are given before SpawnBody so the new body starts with them.
                 if (hp > 0) master.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, hp);

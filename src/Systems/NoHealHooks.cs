@@ -25,7 +25,7 @@ namespace LaneClash.Systems
         }
         private static bool IsBoss(HealthComponent hc)
         {
-            return (bool)hc && (bool)hc.body && (bool)hc.body.GetComponent<LaneClashBoss>();
+            return hc && hc.body && hc.body.GetComponent<LaneClashBoss>();
         }
     }
 }

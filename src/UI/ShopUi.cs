@@ -239,7 +239,7 @@ namespace LaneClash.UI
         void Refresh()
         {
             var master = LocalMaster();
-            uint money = (uint)(master ? master.money : 0);
+            uint money = master ? master.money : 0;
             _title.text = $"Tienda · {Shop.PageTitles[_page]}  <size=70%><color=#8c8c85>({_page + 1}/{Shop.PageTitles.Length})</color></size>";
             _gold.text = money.ToString("N0") + " <size=70%>oro</size>";
 
