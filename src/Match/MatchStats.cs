@@ -65,9 +65,9 @@ namespace LaneClash.Match
 
         internal static string NameOf(CharacterMaster m)
         {
-            LaneBot? bot = m ? m.GetComponent<LaneBot>() : null;
+            LaneBot bot = m ? m.GetComponent<LaneBot>() : null;
             if (bot) return bot.DisplayName;
-            NetworkUser? user = m && m.playerCharacterMasterController ? m.playerCharacterMasterController.networkUser : null;
+            NetworkUser user = m && m.playerCharacterMasterController ? m.playerCharacterMasterController.networkUser : null;
             return user ? user.userName : (m ? m.name : "");
         }
 
@@ -75,7 +75,7 @@ namespace LaneClash.Match
         internal static uint IdOf(CharacterMaster m)
         {
             if (m && LaneBots.IsBot(m)) return m.netId.Value;
-            NetworkUser? user = m && m.playerCharacterMasterController ? m.playerCharacterMasterController.networkUser : null;
+            NetworkUser user = m && m.playerCharacterMasterController ? m.playerCharacterMasterController.networkUser : null;
             return user ? user.netId.Value : 0u;
         }
 
@@ -107,7 +107,7 @@ namespace LaneClash.Match
             if (!Damagers.TryGetValue(v, out var d))
                 Damagers[v] = d = new Dictionary<CharacterMaster, float>();
             d[a] = Time.time;
-            CharacterBody? ab = a.GetBody();
+            CharacterBody ab = a.GetBody();
             if (ab) ChampionAggression[ab] = new KeyValuePair<float, LaneTeam>(Time.time, vt);
         }
 
@@ -187,7 +187,7 @@ namespace LaneClash.Match
             if (dmg != null)
                 foreach (var kv in dmg)
                 {
-                    CharacterMaster? a = kv.Key;
+                    CharacterMaster a = kv.Key;
                     if (!a || a == killer || now - kv.Value > window || LaneBots.TeamOf(a) != killerTeam) continue;
                     Get(a).Assists++;
                     a.GiveMoney(Scaled(LaneClashConfig.AssistGold.Value));
@@ -244,7 +244,7 @@ namespace LaneClash.Match
             {
                 if (LaneBots.TeamOf(p) != deadTeam) continue;
                 members++;
-                CharacterBody? body = p.GetBody();
+                CharacterBody body = p.GetBody();
                 if (body && body.healthComponent && body.healthComponent.alive) return;
             }
             if (members > 0)
@@ -277,7 +277,7 @@ namespace LaneClash.Match
                 LaneTeam team = LaneBots.TeamOf(player);
                 if (team == LaneTeam.None) continue;
                 PlayerStats s = Get(player);
-                CharacterBody? body = player.GetBody();
+                CharacterBody body = player.GetBody();
                 m.Players.Add(new PlayerRow
                 {
                     Id = IdOf(player),
