@@ -53,7 +53,7 @@ namespace LaneClash.Match
         {
             // Set only once the override was actually applied; while null, nothing is restored
             // after start.
-            StringConVarLike restore = null;
+            StringConVarRestore restore = null;
             string previous = null;
             try
             {
@@ -78,7 +78,7 @@ namespace LaneClash.Match
                             // start call.
                             previous = cv.GetString();
                             cv.SetString(wanted);
-                            restore = new StringConVarLike(cv, previous);
+                            restore = new StringConVarRestore(cv, previous);
                             LaneClashPlugin.Log.LogInfo($"[mapa] Partida forzada a la escena '{wanted}'.");
                         }
                         else
@@ -102,14 +102,14 @@ namespace LaneClash.Match
             finally { restore?.Restore(); }
         }
 
-        private sealed class StringConVarLike
+        private sealed class StringConVarRestore
         {
             private readonly StringConVar _cv;
             private readonly string _previous;
             /// <summary>
             /// Holds the convar and its prior value so it can be put back after the run starts.
             /// </summary>
-            internal StringConVarLike(StringConVar cv, string previous) { _cv = cv; _previous = previous; }
+            internal StringConVarRestore(StringConVar cv, string previous) { _cv = cv; _previous = previous; }
             internal void Restore()
             {
                 // A null prior value is written back as an empty string.

@@ -422,28 +422,28 @@ namespace LaneClash.Match
             // A second death report for the same nexus is ignored, so the boss spawns only once
             // per team.
             if (!NexusDown.Add(losing)) return;
-            LaneTeam racer = TeamAssignment.Other(losing);
+            LaneTeam destroyers = TeamAssignment.Other(losing);
             // The tier uses the time elapsed plus turrets lost and taken by the team that brought
             // the nexus down.
-            int tier = BossPool.ChooseTier(ElapsedSeconds, TurretsLost.TryGetValue(racer, out int lost) ? lost : 0,
-                TurretsDestroyedBy.TryGetValue(racer, out int held) ? held : 0);
+            int tier = BossPool.ChooseTier(ElapsedSeconds, TurretsLost.TryGetValue(destroyers, out int lost) ? lost : 0,
+                TurretsDestroyedBy.TryGetValue(destroyers, out int destroyed) ? destroyed : 0);
             // Final keeps the match active while the boss is alive.
             Phase = MatchPhase.Final;
             CharacterBody boss = LaneClashBossSpawner.Spawn(losing, tier);
             CharacterMaster killer = MatchStats.PlayerOwner(report.attackerMaster);
-            LaneNet.Announce(AnnounceKind.NexusDestroyed, racer, killer ? MatchStats.NameOf(killer) : "",
+            LaneNet.Announce(AnnounceKind.NexusDestroyed, destroyers, killer ? MatchStats.NameOf(killer) : "",
                 boss ? boss.GetDisplayName() : "", MatchStats.IdOf(killer), 0, tier);
         }
 
         private static void OnBossDestroyed(LaneTeam bossOwner, DamageReport report)
         {
-            LaneTeam racer = TeamAssignment.Other(bossOwner);
+            LaneTeam winners = TeamAssignment.Other(bossOwner);
             CharacterMaster killer = MatchStats.PlayerOwner(report.attackerMaster);
             // Setting Ended first stops FixedTick's lane systems and allows the delayed game over
             // through the BeginGameOver hook.
             Phase = MatchPhase.Ended;
             MatchStats.BroadcastScore();
-            LaneNet.Announce(AnnounceKind.BossSlain, racer, killer ? MatchStats.NameOf(killer) : "", "",
+            LaneNet.Announce(AnnounceKind.BossSlain, winners, killer ? MatchStats.NameOf(killer) : "", "",
                 MatchStats.IdOf(killer));
             // Los jugadores vivos del equipo derrotado mueren a la vez.
             foreach (PlayerCharacterMasterController pc in PlayerCharacterMasterController.instances)

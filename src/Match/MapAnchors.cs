@@ -187,9 +187,9 @@ namespace LaneClash.Match
             // La ruta empieza en la propia puerta del nexo de salida: los puntos que
             // marca el diseño están algo más lejos y había minions que daban media
             // vuelta allí. Se recorta lo que queda dentro del aro del nexo.
-            Vector3 from0 = BasePos(from);
+            Vector3 fromBase = BasePos(from);
             int start = 0;
-            while (start < dense.Count - 2 && FlatDist(dense[start], from0) < 14f) start++;
+            while (start < dense.Count - 2 && FlatDist(dense[start], fromBase) < 14f) start++;
             if (start > 0)
             {
                 dense = dense.GetRange(start, dense.Count - start);
@@ -348,9 +348,9 @@ namespace LaneClash.Match
                 foreach (var p in _layout.points)
                     if (p.kind == "carril" && p.lane == lane) raw.Add(p.pos);
 
-                bool spawnLikesStart = raw.Count >= 2
+                bool markedFromRed = raw.Count >= 2
                     && FlatDist(raw[0], _blueBase) > FlatDist(raw[raw.Count - 1], _blueBase);
-                if (spawnLikesStart) raw.Reverse();
+                if (markedFromRed) raw.Reverse();
                 if (from == LaneTeam.Red) raw.Reverse();
 
                 raw.Insert(0, TowardEnemy(from, 6f, false));

@@ -93,13 +93,13 @@ namespace LaneClash.Objectives
             // Raised by 0.5 so it doesn't spawn partly inside the ground.
             var go = UnityEngine.Object.Instantiate(src, pos + Vector3.up * 0.5f, Quaternion.identity);
             LaneClashPlugin.Log.LogInfo($"[estructura] {kind} {team} carril {lane} en {pos}");
-            var hc = go.AddComponent<LaneClashStructure>();
-            hc.Kind = kind;
-            hc.Team = team;
-            hc.Lane = lane;
-            hc.DistFromBase = distFromBase;
+            var structure = go.AddComponent<LaneClashStructure>();
+            structure.Kind = kind;
+            structure.Team = team;
+            structure.Lane = lane;
+            structure.DistFromBase = distFromBase;
             // Registered before the network spawn; IsVulnerable reads this list.
-            StructureRegistry.All.Add(hc);
+            StructureRegistry.All.Add(structure);
 
             var body = go.GetComponent<CharacterBody>();
             // Team set before the spawn, so clients get it in the initial state.

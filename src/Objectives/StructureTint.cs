@@ -50,8 +50,8 @@ namespace LaneClash.Objectives
                 if (e.Role == Role.Prop)
                 {
                     // Loaded prop: every material is tinted toward the team color.
-                    Material[] db = e.Renderer.materials;
-                    foreach (Material m in db)
+                    Material[] materials = e.Renderer.materials;
+                    foreach (Material m in materials)
                         if (m && m.HasProperty("_Color")) m.color = Color.Lerp(Color.white, color, 0.6f);
                     continue;
                 }

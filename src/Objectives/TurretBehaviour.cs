@@ -105,10 +105,10 @@ namespace LaneClash.Objectives
             // The cooldown is only reset when a shot is fired. An empty search is therefore
             // retried on the very next physics tick.
             _cooldown = LaneClashConfig.TurretFireInterval.Value;
-            bool target_is_hero = IsChampion(target.healthComponent.body);
+            bool targetIsHero = IsChampion(target.healthComponent.body);
             // Ramp only applies to heroes: counting minions would turn the pressure off
             // by itself, which is the exact opposite of what a tower should do.
-            if (target == _lastTarget && target_is_hero) _ramp = Mathf.Min(_ramp + RampPerShot, RampMax);
+            if (target == _lastTarget && targetIsHero) _ramp = Mathf.Min(_ramp + RampPerShot, RampMax);
             else _ramp = 1f;
             _lastTarget = target;
 

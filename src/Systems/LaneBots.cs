@@ -83,22 +83,22 @@ namespace LaneClash.Systems
         {
             KeyValuePair<GameObject, float> entry = Prefabs[UnityEngine.Random.Range(0, Prefabs.Count)];
             Vector3 spawn = MapAnchors.SpawnPos(team) + new Vector3(UnityEngine.Random.Range(-3f, 3f), 1f, UnityEngine.Random.Range(-3f, 3f));
-            GameObject body = UnityEngine.Object.Instantiate(entry.Key, spawn, Quaternion.identity);
-            CharacterMaster master = body.GetComponent<CharacterMaster>();
+            GameObject masterObject = UnityEngine.Object.Instantiate(entry.Key, spawn, Quaternion.identity);
+            CharacterMaster master = masterObject.GetComponent<CharacterMaster>();
             master.teamIndex = TeamAssignment.ToTeamIndex(team);
             // Keeps the master after its body dies so RespawnSystem can bring it back.
             master.destroyOnBodyDeath = false;
             // The stock AI is turned off so only LaneMinion drives the inputs.
-            foreach (BaseAI ai in body.GetComponents<BaseAI>()) ai.enabled = false;
+            foreach (BaseAI ai in masterObject.GetComponents<BaseAI>()) ai.enabled = false;
     
-            LaneBot info = body.AddComponent<LaneBot>();
+            LaneBot info = masterObject.AddComponent<LaneBot>();
             info.Team = team; info.Lane = lane;
             // For example "CommandoMonsterMaster" becomes "Commando".
             info.Survivor = entry.Key.name.Replace("MonsterMaster", "");
             info.DisplayName = NextName();
             info.NextItemAt = Time.time + LaneClashConfig.BotItemEverySeconds.Value;
     
-            var minion = body.AddComponent<LaneMinion>();
+            var minion = masterObject.AddComponent<LaneMinion>();
             // A bot marches like a minion but as a Champion, so it never counts toward minion caps
             // and is never killed by age or being stuck.
             minion.Init(MapAnchors.LanePath(team, lane), MinionType.Champion, team, lane);
@@ -106,7 +106,7 @@ namespace LaneClash.Systems
     
             // The object must be spawned on the network before SpawnBody so clients see the master
             // before its body.
-            NetworkServer.Spawn(body);
+            NetworkServer.Spawn(masterObject);
             master.SpawnBody(spawn, Quaternion.identity);
             Bots.Add(master);
             LaneClashPlugin.Log.LogInfo($"[bots] {info.DisplayName} ({info.Survivor}) al equipo {team}, carril {lane}.");
