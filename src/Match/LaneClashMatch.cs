@@ -32,7 +32,7 @@ namespace LaneClash.Match
         private const float ScoreInterval = 0.5f;
         private const float VictoryBannerSeconds = 5f;
 
-        internal static bool IsLaneClashRun => Run.instance && Run.instance.name.Contains("LaneClashRun");
+        internal static bool IsLaneClashRun => Run.instance && Run.instance.name.Contains(GameModeRegistration.ModeName);
         internal static bool Active => Phase == MatchPhase.Lane || Phase == MatchPhase.Final;
         internal static bool CanChangeTeams => Phase == MatchPhase.Inactive;
         /// <summary>

@@ -58,12 +58,12 @@ namespace LaneClash.Match
             if (_layout != null && _layout.IsUsable)
             {
                 _source = Source.Layout;
-                _layout.TryGet("nexo_azul", out _blueBase);
-                _layout.TryGet("nexo_rojo", out _redBase);
+                _layout.TryGet(MapLayout.NexusBlue, out _blueBase);
+                _layout.TryGet(MapLayout.NexusRed, out _redBase);
 
                 int maxLane = 0;
                 foreach (var p in _layout.points)
-                    if (p.kind == "carril") maxLane = Mathf.Max(maxLane, p.lane);
+                    if (p.kind == MapLayout.LanePoint) maxLane = Mathf.Max(maxLane, p.lane);
                 LaneCount = maxLane + 1;
                 KillY = _layout.LowestY() - KillMarginBelow;
 
@@ -100,7 +100,7 @@ namespace LaneClash.Match
         internal static Vector3 SpawnPos(LaneTeam t)
         {
             if (_source == Source.Layout)
-                return _layout.TryGet(t == LaneTeam.Red ? "spawn_rojo" : "spawn_azul", out var p)
+                return _layout.TryGet(t == LaneTeam.Red ? MapLayout.SpawnRed : MapLayout.SpawnBlue, out var p)
                     ? p : TowardEnemy(t, 8f, false);
             return Get(t, "Spawn", 0f);
         }
@@ -115,7 +115,7 @@ namespace LaneClash.Match
         internal static Vector3 BossPos(LaneTeam t)
         {
             if (_source == Source.Layout)
-                return _layout.TryGet(t == LaneTeam.Red ? "jefe_rojo" : "jefe_azul", out var p) ? p : BasePos(t);
+                return _layout.TryGet(t == LaneTeam.Red ? MapLayout.BossRed : MapLayout.BossBlue, out var p) ? p : BasePos(t);
             return Get(t, "Boss", 18f);
         }
 
@@ -135,7 +135,7 @@ namespace LaneClash.Match
             var r = new List<(int, Vector3)>();
             if (_source == Source.Layout)
             {
-                string kind = t == LaneTeam.Red ? "torreta_roja" : "torreta_azul";
+                string kind = t == LaneTeam.Red ? MapLayout.TurretRed : MapLayout.TurretBlue;
                 foreach (var p in _layout.points)
                     if (p.kind == kind) r.Add((p.lane, p.pos));
                 return r;
@@ -346,7 +346,7 @@ namespace LaneClash.Match
             if (_source == Source.Layout)
             {
                 foreach (var p in _layout.points)
-                    if (p.kind == "carril" && p.lane == lane) raw.Add(p.pos);
+                    if (p.kind == MapLayout.LanePoint && p.lane == lane) raw.Add(p.pos);
 
                 bool markedFromRed = raw.Count >= 2
                     && FlatDist(raw[0], _blueBase) > FlatDist(raw[raw.Count - 1], _blueBase);

@@ -115,9 +115,9 @@ namespace LaneClash.Match
         }
 
         private static string Summary(MapLayout l) =>
-            $"Nexos: azul {Y(l, "nexo_azul")}, rojo {Y(l, "nexo_rojo")} | " +
-            $"Torretas: azul {l.Count("torreta_azul")}, roja {l.Count("torreta_roja")} | " +
-            $"Puntos de carril: {l.Count("carril")}" +
+            $"Nexos: azul {Y(l, MapLayout.NexusBlue)}, rojo {Y(l, MapLayout.NexusRed)} | " +
+            $"Torretas: azul {l.Count(MapLayout.TurretBlue)}, roja {l.Count(MapLayout.TurretRed)} | " +
+            $"Puntos de carril: {l.Count(MapLayout.LanePoint)}" +
             (l.IsUsable ? " | Listo (usa lc_recargar)" : " | Faltan los dos nexos");
 
         private static string Y(MapLayout l, string k) => l.Count(k) > 0 ? "sí" : "no";

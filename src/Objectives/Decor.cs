@@ -101,10 +101,9 @@ namespace LaneClash.Objectives
                     bool got = false;
                     foreach (var key in def.Keys) {
                         try {
-                            float off;
                             got = StructureVisuals.AddProp(proto.transform,
                                                            key, def.Height,
-                                                           def.Width, out off);
+                                                           def.Width, out _);
                         } catch (Exception e) {
                             LaneClashPlugin.Log.LogWarning($"[decoracion] '{key}': {e.Message}");
                         }

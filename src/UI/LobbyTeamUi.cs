@@ -1,6 +1,7 @@
 using System;
 using HG;
 using LaneClash.Config;
+using LaneClash.Match;
 using RoR2;
 using RoR2.UI;
 using R2API.Networking.Interfaces;
@@ -69,9 +70,9 @@ namespace LaneClash.UI
         {
             PreGameController pgc = PreGameController.instance;
             if (!pgc) return false;
-            // The lobby is recognized only by the game mode's catalog name matching this exact
-            // string.
-            return GameModeCatalog.GetGameModeName(pgc.gameModeIndex) == "LaneClashRun";
+            // The lobby is recognized only by the game mode's catalog name matching the mode name
+            // exactly.
+            return GameModeCatalog.GetGameModeName(pgc.gameModeIndex) == GameModeRegistration.ModeName;
         }
 
         private static void Create()
