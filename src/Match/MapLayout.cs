@@ -219,14 +219,14 @@ namespace LaneClash.Match
                 foreach (var v in shots)
                 {
                     Quaternion rot = v.Value;
-                    Quaternion inv2 = Quaternion.Inverse(rot);
+                    Quaternion toView = Quaternion.Inverse(rot);
                     Vector3 vmin = Vector3.one * float.PositiveInfinity, vmax = Vector3.one * float.NegativeInfinity;
                     // The eight corners of the padded box, rotated into view space, give the
                     // extents the view must cover; bit 0 picks x, bit 1 picks y and bit 2 picks z.
                     for (int i = 0; i < 8; i++)
                     {
                         Vector3 c = new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z);
-                        Vector3 r = inv2 * (c - center);
+                        Vector3 r = toView * (c - center);
                         vmin = Vector3.Min(vmin, r); vmax = Vector3.Max(vmax, r);
                     }
                     float rh = (vmax.x - vmin.x) * .5f, rv = (vmax.y - vmin.y) * .5f;

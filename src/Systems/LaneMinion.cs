@@ -55,7 +55,6 @@ namespace LaneClash.Systems
         private const float MarchSpeed = 7f;
         private List<bool> _jumps;
         private float _ignoreTargetsUntil;
-        private float _chaseStuck;
         internal void SetChampionRange(float r) => _championRange = r;
         private float _championRange = 22f;
         internal void Init(List<Vector3> path, MinionType type, LaneTeam team, int lane = -1)
@@ -195,8 +194,7 @@ namespace LaneClash.Systems
                 {
                     // A chase blocked for 4 s drops the target and ignores targets for 5 s, so the
                     // minion goes back to its lane.
-                    _chaseStuck = _stuck;
-                    if (_chaseStuck >= 4f)
+                    if (_stuck >= 4f)
                     {
                         _target = null;
                         _ignoreTargetsUntil = _life + 5f;
