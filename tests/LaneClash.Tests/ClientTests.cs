@@ -165,18 +165,20 @@ namespace LaneClash.Tests
             Assert.True(StandIn.Screen.Click("BtnRojo"));
             Assert.Equal(LaneTeam.Red, TeamAssignment.GetTeam(local));
 
+            // A loadout page that is no UI rect breaks the tab halfway: it is taken down and the panel stays.
+            HGHeaderNavigationController nav = Object.FindObjectOfType<HGHeaderNavigationController>();
+            GameObject loadoutPage = nav.headers[1].headerRoot;
+            nav.headers[1].headerRoot = new GameObject("LoadoutRoot");
             Object.FindObjectOfType<CharacterSelectController>().loadoutHeaderButton = GameObject.Find("LoadoutHeader");
             Host.Wait(0.6f);
-            Assert.NotNull(GameObject.Find("LC_TeamHeaderButton"));
-            Assert.Null(GameObject.Find("LaneClashLobby"));
-
-            // A loadout page that is no UI rect breaks the tab halfway: it is taken down and the panel shows.
-            Host.Lobby();
-            Object.FindObjectOfType<HGHeaderNavigationController>().headers[1].headerRoot = new GameObject("LoadoutRoot");
-            Host.Wait(5f);
             Assert.Null(GameObject.Find("LC_TeamHeaderButton"));
             Assert.Null(GameObject.Find("LC_TeamRoot"));
             Assert.NotNull(GameObject.Find("LaneClashLobby"));
+
+            nav.headers[1].headerRoot = loadoutPage;
+            Host.Wait(0.6f);
+            Assert.NotNull(GameObject.Find("LC_TeamHeaderButton"));
+            Assert.Null(GameObject.Find("LaneClashLobby"));
         }
 
         [Fact]
